@@ -92,7 +92,7 @@ namespace GeIdeaIntegrationCom
                         resp.message.CODE = RespCode;
                         String dateTime = getString(dataTime);
                         resp.message.DATE = dateTime.Substring(0, 8);
-                        resp.message.TIME = dateTime.Substring(7, 4);
+                        resp.message.TIME = dateTime.Substring(8, 4);
                         resp.message.STR_SET_AUTH_CODE = getString(authCode);
                         resp.message.STR_SET_RRN = getString(trxRrn);
                         foreach (KeyValuePair<String, String> kvp in CardTypeList)
