@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using GeIdeaIntegrationCom;
@@ -47,6 +48,18 @@ public class GeIdeaIntegrationComClassTests : IDisposable
         Assert.Contains((String)resp["message"]["DATE"] + (String)resp["message"]["TIME"], new[] { before, after });
         Assert.Equal("mada/SPAN", (String)resp["message"]["STR_SET_BATCH_NUMBER"]);
         Assert.Contains("1050;1;1!", File.ReadAllText(Path.Combine(dataHome, "EvveVo", "Logs", "geideas.log")));
+
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            pay("12.34", true);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Contains("::::1234;1;1!", File.ReadAllText(Path.Combine(dataHome, "EvveVo", "Logs", "geideas.log")));
     }
 
     [Fact]
@@ -74,6 +87,13 @@ public class GeIdeaIntegrationComClassTests : IDisposable
 
             Environment.SetEnvironmentVariable("MADAAPI_PORT", "3");
             Assert.Equal("Not able to open port", (String)pay("10.50", false)["reason"]);
+
+            File.Delete(Path.Combine(dataHome, "EvveVo", "GeIdea", "portConfig.config"));
+            File.WriteAllText(config, shipped.Replace("<add key=\"portNo\" value=\"COM#\" />", ""));
+            pay("10.50", false);
+            File.Delete(config);
+            pay("10.50", false);
+            Assert.DoesNotContain("Object reference", File.ReadAllText(Path.Combine(dataHome, "EvveVo", "Logs", "geideas.log")));
         }
         finally
         {

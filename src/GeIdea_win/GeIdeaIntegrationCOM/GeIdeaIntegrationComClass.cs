@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.IO;
@@ -29,7 +30,7 @@ namespace GeIdeaIntegrationCom
             resp.message = new Message();
             try
             {
-                String AuthAmount = Convert.ToString(Convert.ToDouble(Amount) * 100);
+                String AuthAmount = Convert.ToString(Math.Round(Convert.ToDecimal(Amount, CultureInfo.InvariantCulture) * 100), CultureInfo.InvariantCulture);
 
                 byte[] rlens = new byte[1];
                 byte[] panNo = new byte[23];
@@ -214,7 +215,7 @@ namespace GeIdeaIntegrationCom
             String appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             ConfigurationFileMap configFile = new ConfigurationFileMap(appFolder + "\\GeIdeaIntegration.config");
             Configuration config = ConfigurationManager.OpenMappedMachineConfiguration(configFile);
-            return config.AppSettings.Settings["portNo"].Value;
+            return config.AppSettings?.Settings["portNo"]?.Value;
         }
 
         private static string GetComOfDevice()
