@@ -47,7 +47,7 @@ namespace GeIdeaIntegrationCom
                 byte[] authCode = new byte[7];
                 byte[] purAmount = new byte[13];
                 byte[] rspCode = new byte[4];
-                byte[] intVal = new byte[1];
+                byte[] outRespLen = new byte[1];
 
                 StringBuilder outResp = new StringBuilder(15000);
                 int trxType = 0;
@@ -72,7 +72,7 @@ namespace GeIdeaIntegrationCom
                 if (!comPort.Equals(string.Empty))
                 {
                     log("DLL Request String::::" + AuthAmount);
-                    res = api_RequestCOMTrxn(Convert.ToInt16(comPort.ToUpper().Replace("COM", "")), 38400, 0, 8, 0, abyteAmt, rlens, trxType, panNo, purAmount, stanNo, dataTime, expDate, trxRrn, authCode, rspCode, terminalId, schemeId, merchantId, addtlAmount, ecrrefno, version, outResp, intVal);
+                    res = api_RequestCOMTrxn(Convert.ToInt16(comPort.ToUpper().Replace("COM", "")), 38400, 0, 8, 0, abyteAmt, rlens, trxType, panNo, purAmount, stanNo, dataTime, expDate, trxRrn, authCode, rspCode, terminalId, schemeId, merchantId, addtlAmount, ecrrefno, version, outResp, outRespLen);
                 }
                 else
                 {                    
